@@ -1,0 +1,10 @@
+using Newtonsoft.Json;
+
+namespace AtolWebService.Models
+{
+    internal class AddJsonToQueueResult
+    {
+        [JsonProperty("uuid")]
+        public string UUID { get; set; }
+    }
+}
