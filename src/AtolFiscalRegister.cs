@@ -182,6 +182,50 @@ namespace AtolWebService
             }
         }
 
+        /// <summary>
+        /// Выполнить JSON-задания на ККТ по очереди.
+        /// </summary>
+        /// <param name="tasks">JSON-задания</param>
+        /// <returns>JSON с результатом каждого задания</returns>
+        public string GetJsonTasksResult(string[] tasks)
+        {
+            List<string> results = new List<string>();
+
+            lock (locker)
+            {
+                ErrorInfo error = null;
+                int index = 0;
+
+                if (!CheckDriverInstalled(out string driverError))
+                {
+                    error = new ErrorInfo(-1, driverError);
+                }
+                else
+                {
+                    SetDriverSettings();
+
+                    if (PerformCommand(atol.open, out error))
+                    {
+                        for (; index < tasks.Length; index++)
+                        {
+                            atol.setParam(Fptr.LIBFPTR_PARAM_JSON_DATA, tasks[index]);
+                            if (!PerformCommand(atol.processJson, out error))
+                                break;
+
+                            results.Add(MakeJsonTaskResult(new JsonTaskResult() { Status = eJsonTaskStatus.Ready, Result = atol.getParamString(Fptr.LIBFPTR_PARAM_JSON_DATA) }));
+                        }
+
+                        PerformCommand(atol.close, out ErrorInfo closeError);
+                    }
+                }
+
+                if (error != null)
+                    FillInterruptedTasks(results, new JsonTaskResult() { Status = eJsonTaskStatus.Error, Error = error }, index, tasks.Length);
+            }
+
+            return GetResultJson(results);
+        }
+
         private bool CheckDriverInstalled(out string error)
         {
             if (driverNotInstalled || atol == null)
