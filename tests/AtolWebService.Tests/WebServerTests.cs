@@ -67,7 +67,7 @@ namespace AtolWebService.Tests
             throw new TimeoutException("Batch '" + uuid + "' still waits");
         }
 
-        private static string[] Statuses(JArray results)
+        internal static string[] Statuses(JArray results)
         {
             return results.Select(x => (string)x["status"]).ToArray();
         }
@@ -140,7 +140,7 @@ namespace AtolWebService.Tests
             atol.Dispose();
 
             JArray results = (JArray)JObject.Parse(atol.GetJsonTasksResult(new[] { "{\"type\": \"sell\"}", "{\"type\": \"sell\"}" }))["results"];
-            Assert.Equal(new[] { "error", "interrupted" }, results.Select(x => (string)x["status"]));
+            Assert.Equal(new[] { "error", "interrupted" }, WebServerTests.Statuses(results));
             Assert.Equal("Драйвер АТОЛ не установлен", (string)results[0]["error"]["description"]);
         }
     }
