@@ -3,6 +3,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Threading.Tasks;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
@@ -26,7 +27,7 @@ namespace AtolWebService
         private AtolFiscalRegister atol;
         private int webServerPort = 16732;
         private const int DEFAULT_PORT = 16732;
-        private Dictionary<string, string> resultDictionary = new Dictionary<string, string>();
+        private ConcurrentDictionary<string, string> resultDictionary = new ConcurrentDictionary<string, string>();
 
         #endregion
 
@@ -158,18 +159,16 @@ namespace AtolWebService
                                     return;
                                 }
 
-                                if (resultDictionary.ContainsKey(request.UUID))
-                                {
-                                    MakeErrorAnswer(response, "Задание с таким же uuid уже существует", 409);
-                                    return;
-                                }
-
                                 string results = string.Join(",", request.Requests.Select(x =>
                                 {
                                     return "{\"status\" : \"wait\"}";
                                 }).ToArray());
 
-                                resultDictionary.Add(request.UUID, "{\"results\": [" + results + "]}");
+                                if (!resultDictionary.TryAdd(request.UUID, "{\"results\": [" + results + "]}"))
+                                {
+                                    MakeErrorAnswer(response, "Задание с таким же uuid уже существует", 409);
+                                    return;
+                                }
 
                                 Task.Factory.StartNew(new Action(() =>
                                 {
@@ -204,6 +203,7 @@ namespace AtolWebService
                             }
 
                             byte[] resultAsBytes = Encoding.UTF8.GetBytes(resultDictionary[id]);
+                            response.StatusCode = 200;
                             response.ContentType = "application/json";
                             response.AddHeader("Access-Control-Allow-Origin", "*");
                             response.AddHeader("Access-Control-Allow-Methods", "*");
@@ -211,7 +211,6 @@ namespace AtolWebService
 
                             response.ContentLength64 = resultAsBytes.Length;
                             response.OutputStream.Write(resultAsBytes, 0, resultAsBytes.Length);
-                            response.StatusCode = 200;
                         }
                         else if (context.Request.HttpMethod == "OPTIONS")
                         {
