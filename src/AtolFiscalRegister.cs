@@ -98,7 +98,7 @@ namespace AtolWebService
 
         private string MakeJsonTaskResult(JsonTaskResult jsonTaskResult)
         {
-            string errorJson = jsonTaskResult.Error == null ? string.Empty : string.Format("\"error\": {{\"code\" : {0}, \"description\" : \"{1}\"}},", jsonTaskResult.Error.Code, jsonTaskResult.Error.Descripttion);
+            string errorJson = jsonTaskResult.Error == null ? string.Empty : string.Format("\"error\": {{\"code\" : {0}, \"description\" : {1}}},", jsonTaskResult.Error.Code, JsonConvert.ToString(jsonTaskResult.Error.Descripttion));
             string statusJson = "\"status\": \"" + jsonTaskResult.Status.ToString().ToLower() + "\",";
             string resultJson = "\"result\": " + (string.IsNullOrEmpty(jsonTaskResult.Result) ? "null" : jsonTaskResult.Result);
 

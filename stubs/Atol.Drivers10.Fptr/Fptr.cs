@@ -112,7 +112,7 @@ namespace Atol.Drivers10.Fptr
             }
             catch (Exception)
             {
-                return Failure(1, "Неверное JSON-задание: нужен объект с полем type, у позиций items - price и quantity");
+                return Failure(1, "Неверное JSON-задание: нужен объект с полем \"type\", у позиций \"items\" - \"price\" и \"quantity\"");
             }
 
             reply["fiscalDocumentNumber"] = ++documentNumber;

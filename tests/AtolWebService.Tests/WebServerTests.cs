@@ -96,7 +96,7 @@ namespace AtolWebService.Tests
             JArray results = await ReadResults("failed-batch");
             Assert.Equal(new[] { "ready", "error", "interrupted" }, Statuses(results));
             Assert.Equal(1, (int)results[1]["error"]["code"]);
-            Assert.StartsWith("Неверное JSON-задание", (string)results[1]["error"]["description"]);
+            Assert.StartsWith("Неверное JSON-задание: нужен объект с полем \"type\"", (string)results[1]["error"]["description"]);
         }
 
         [Fact]
