@@ -98,7 +98,7 @@ namespace AtolWebService
 
         private string MakeJsonTaskResult(JsonTaskResult jsonTaskResult)
         {
-            string errorJson = jsonTaskResult.Error == null ? string.Empty : string.Format("\"error\": {{\"code\" : {0}, \"description\" : {1}}},", jsonTaskResult.Error.Code, JsonConvert.ToString(jsonTaskResult.Error.Descripttion));
+            string errorJson = jsonTaskResult.Error == null ? string.Empty : string.Format("\"error\": {{\"code\" : {0}, \"description\" : {1}}},", jsonTaskResult.Error.Code, JsonConvert.ToString(jsonTaskResult.Error.Description));
             string statusJson = "\"status\": \"" + jsonTaskResult.Status.ToString().ToLower() + "\",";
             string resultJson = "\"result\": " + (string.IsNullOrEmpty(jsonTaskResult.Result) ? "null" : jsonTaskResult.Result);
 
@@ -158,7 +158,7 @@ namespace AtolWebService
             catch (Exception ex)
             {
                 logger.Warn(ex, "An error occurred while PerformCommand");
-                error = new ErrorInfo() { Descripttion = action.Method.Name + ": " + ex.Message, Code = -1 };
+                error = new ErrorInfo() { Description = action.Method.Name + ": " + ex.Message, Code = -1 };
                 return false;
             }
         }

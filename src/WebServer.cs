@@ -245,7 +245,7 @@ namespace AtolWebService
             ErrorInfo info = new ErrorInfo
             {
                 Code = code,
-                Descripttion = message
+                Description = message
             };
 
             byte[] resultAsBytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(info));
@@ -263,7 +263,7 @@ namespace AtolWebService
             ErrorInfo info = new ErrorInfo
             {
                 Code = code,
-                Descripttion = message
+                Description = message
             };
             response.ContentType = "application/json";
             response.AddHeader("Access-Control-Allow-Origin", "*");

@@ -7,12 +7,12 @@ namespace AtolWebService.Models
         [JsonProperty("code")]
         public int Code { get; set; }
         [JsonProperty("description")]
-        public string Descripttion { get; set; }
+        public string Description { get; set; }
 
         public ErrorInfo(int code, string desc)
         {
             Code = code;
-            Descripttion = desc;
+            Description = desc;
         }
 
         public ErrorInfo()
@@ -21,7 +21,7 @@ namespace AtolWebService.Models
 
         public override string ToString()
         {
-            return string.Format("({0}) {1}", Code, Descripttion);
+            return string.Format("({0}) {1}", Code, Description);
         }
     }
 }
