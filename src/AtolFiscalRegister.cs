@@ -282,13 +282,13 @@ namespace AtolWebService
         {
             try
             {
-                var settigns = new JsonSerializerSettings()
+                var settings = new JsonSerializerSettings()
                 {
                     TypeNameHandling = useAutoTypeNameHandling ? TypeNameHandling.Auto : TypeNameHandling.None,
                     NullValueHandling = ignoreNullValueHandling ? NullValueHandling.Ignore : NullValueHandling.Include,
                     DefaultValueHandling = ignoreDefaultValueHandling ? DefaultValueHandling.Ignore : DefaultValueHandling.Include
                 };
-                return JsonConvert.DeserializeObject<T>(json, settigns);
+                return JsonConvert.DeserializeObject<T>(json, settings);
             }
             catch (Exception ex)
             {

@@ -176,20 +176,20 @@ namespace AtolWebService
                                     resultDictionary[request.UUID] = result;
                                 }));
 
-                                AddJsonToQueueResult result1 = new AddJsonToQueueResult()
+                                AddJsonToQueueResult queueResult = new AddJsonToQueueResult()
                                 {
                                     UUID = request.UUID
                                 };
 
-                                byte[] resul1tAsBytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(result1));
+                                byte[] resultAsBytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(queueResult));
                                 response.StatusCode = 201;
                                 response.ContentType = "application/json";
                                 response.AddHeader("Access-Control-Allow-Origin", "*");
                                 response.AddHeader("Access-Control-Allow-Methods", "*");
                                 response.AddHeader("Access-Control-Allow-Headers", "*");
-                                response.ContentLength64 = resul1tAsBytes.Length;
-                                response.OutputStream.Write(resul1tAsBytes, 0, resul1tAsBytes.Length);
-                                logger.Info("Atol web server: command result is " + (result1 == null ? "<NULL>" : result1.ToJson(true)));
+                                response.ContentLength64 = resultAsBytes.Length;
+                                response.OutputStream.Write(resultAsBytes, 0, resultAsBytes.Length);
+                                logger.Info("Atol web server: command result is " + (queueResult == null ? "<NULL>" : queueResult.ToJson(true)));
                             }
                         }
                         else if (context.Request.HttpMethod == "GET" && context.Request.Url.AbsolutePath.StartsWith(REQUEST_PATH))
