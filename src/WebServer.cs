@@ -25,7 +25,7 @@ namespace AtolWebService
         private readonly HttpListener listener;
         private bool stopRequested = false;
         private AtolFiscalRegister atol;
-        private int webServerPort = 16732;
+        private int webServerPort = DEFAULT_PORT;
         private const int DEFAULT_PORT = 16732;
         private ConcurrentDictionary<string, string> resultDictionary = new ConcurrentDictionary<string, string>();
 
@@ -102,7 +102,7 @@ namespace AtolWebService
 
         private void ProcessRequest(HttpListenerContext context)
         {
-            Task.Factory.StartNew(new Action(() =>
+            Task.Factory.StartNew(() =>
 			{
                 using (HttpListenerResponse response = context.Response)
                 {
@@ -170,11 +170,11 @@ namespace AtolWebService
                                     return;
                                 }
 
-                                Task.Factory.StartNew(new Action(() =>
+                                Task.Factory.StartNew(() =>
                                 {
                                     string result = atol.GetJsonTasksResult(request.Requests.ToArray());
                                     resultDictionary[request.UUID] = result;
-                                }));
+                                });
 
                                 AddJsonToQueueResult queueResult = new AddJsonToQueueResult()
                                 {
@@ -231,7 +231,7 @@ namespace AtolWebService
                         logger.Debug($"Request [{context.Request.HttpMethod}] {context.Request.Url.AbsolutePath} finished with status code '{response.StatusCode}'");
                     }
                 }
-			}));
+			});
         }
 
         /// <summary>
