@@ -260,11 +260,6 @@ namespace AtolWebService
 
         private static void MakeOptionsAnswer(HttpListenerResponse response, string message, int code)
         {
-            ErrorInfo info = new ErrorInfo
-            {
-                Code = code,
-                Description = message
-            };
             response.ContentType = "application/json";
             response.AddHeader("Access-Control-Allow-Origin", "*");
             response.AddHeader("Access-Control-Allow-Methods", "*");
